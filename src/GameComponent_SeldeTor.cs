@@ -259,7 +259,7 @@ public class GameComponent_SeldeTor : GameComponent
         return pawn != null && memberships.Remove(pawn);
     }
 
-    internal void SetRowRaw(string reason, JoinRowMode mode, Caste caste)
+    internal void SetRowRaw(string reason, JoinRowMode mode, Caste caste = null)
     {
         JoinRow row = GetRow(reason);
         row.mode = mode;
