@@ -46,5 +46,10 @@ namespace SeldeTor.Tests
         public static Pawn PawnNamed(string name) => Current.Game.AllPawns.First(p => p.LabelShort == name);
 
         public static Caste CasteNamed(string label) => Comp.Castes.First(c => c.label == label);
+
+        public static Faction Pirates => Current.Game.factionManager.AllFactions.First(f => !f.IsPlayer);
+
+        /// <summary>A new pawn of a faction on the example's map.</summary>
+        public static Pawn Spawn(string name, Faction faction) => GenSpawn.Spawn(PawnGenerator.GeneratePawn(name, faction), GameStart.Map);
     }
 }

@@ -295,6 +295,15 @@ namespace RimWorld
         }
         public IThingHolder parent;
         public IThingHolder ParentHolder => parent;
+
+        /// <summary>A pawn boards: it leaves the map's ground but stays among the map's pawns while the transporter is there.</summary>
+        public void Load(Pawn pawn)
+        {
+            pawn.DeSpawn();
+            pawns.Add(pawn);
+            pawn.holder = this;
+            (parent as Map)?.mapPawns.AllPawns.Add(pawn);
+        }
     }
 
     /// <summary>A group of transporters between two places.</summary>
@@ -316,7 +325,7 @@ namespace RimWorld
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void PassPawnsToWorld(Map map)
         {
-            foreach (var pawn in map.mapPawns.AllPawns.ToList())
+            foreach (var pawn in map.mapPawns.AllPawnsSpawned)
             {
                 pawn.DeSpawn();
                 Find.WorldPawns.PassToWorld(pawn);

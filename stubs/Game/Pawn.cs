@@ -46,7 +46,10 @@ namespace Verse
                 case Map map: map.mapPawns.AllPawns.Remove(this as Pawn); break;
                 case Caravan caravan: caravan.pawns.Remove(this as Pawn); break;
                 case WorldPawns world: world.Remove(this as Pawn); break;
-                case ActiveTransporterInfo transporter: transporter.pawns.Remove(this as Pawn); break;
+                case ActiveTransporterInfo transporter:
+                    transporter.pawns.Remove(this as Pawn);
+                    (transporter.parent as Map)?.mapPawns.AllPawns.Remove(this as Pawn);
+                    break;
             }
             holder = null;
         }
@@ -78,8 +81,9 @@ namespace Verse
 
     public class MapPawns
     {
+        /// <summary>The map's pawns: spawned, or held in a transporter on the map.</summary>
         public List<Pawn> AllPawns = new List<Pawn>();
-        public List<Pawn> AllPawnsSpawned => AllPawns.ToList();
+        public List<Pawn> AllPawnsSpawned => AllPawns.Where(p => p.Spawned).ToList();
     }
 
     public static class GenSpawn
@@ -216,8 +220,10 @@ namespace Verse
             }
             else if (action == TradeAction.PlayerSells)
             {
+                bool slave = IsSlave;
                 if (IsPrisoner) guest.SetGuestStatusRaw(null, GuestStatus.Guest);
                 SetFaction(trader);
+                if (slave) guest.SetGuestStatusRaw(trader, GuestStatus.Slave);
                 DeSpawn();
                 Find.WorldPawns.PassToWorld(this);
             }
