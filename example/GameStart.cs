@@ -27,16 +27,22 @@ namespace SeldeTor.Example
         /// <summary>The game loads: active mods and DLC named, the game's defs, then the mod and its startup classes.</summary>
         public static SeldeTorMod LoadMod(params string[] activeMods)
         {
+            ActivateMods(activeMods);
+            LoadedModManager.LoadMod(ModFolder(), typeof(SeldeTorMod).Assembly);
+            Mod = LoadedModManager.RunningMods.OfType<SeldeTorMod>().Last();
+            LoadedModManager.RunStaticConstructors(typeof(SeldeTorMod).Assembly);
+            return Mod;
+        }
+
+        /// <summary>The active mods and DLC (Weapons Tab Reborn's assembly loaded with it), and the game's defs for them.</summary>
+        public static void ActivateMods(params string[] activeMods)
+        {
             foreach (var id in activeMods)
             {
                 ModLister.SetActive(id, true);
                 if (string.Equals(id, Compat.WeaponsTab, StringComparison.OrdinalIgnoreCase)) Assembly.Load("WeaponsTabReborn");
             }
             GameDefs.Load();
-            LoadedModManager.LoadMod(ModFolder(), typeof(SeldeTorMod).Assembly);
-            Mod = LoadedModManager.RunningMods.OfType<SeldeTorMod>().Last();
-            LoadedModManager.RunStaticConstructors(typeof(SeldeTorMod).Assembly);
-            return Mod;
         }
 
         /// <summary>A new game: the player's colony with three colonists and a prisoner on one map, started and ticked.</summary>

@@ -26,6 +26,7 @@ namespace SeldeTor
             // defensive in case the PatchOperations did not place the column
             try
             {
+                SeldeTorMod.SettingsChanged += () => ApplyAll(SeldeTorMod.Settings == null || SeldeTorMod.Settings.showAssignColumn);
                 bool shown = SeldeTorMod.Settings == null || SeldeTorMod.Settings.showAssignColumn;
                 var missing = new List<string>();
                 foreach (var table in Tables)

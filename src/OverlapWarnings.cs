@@ -14,11 +14,11 @@ namespace SeldeTor
     {
         public static readonly OverlapMod[] Mods = new OverlapMod[]
         {
-            new OverlapMod("ModAuthorA.BetterPawnControl", "Better Pawn Control", "SeldeTor_OverlapWhatBpc"),
-            new OverlapMod("ModAuthorB.BetterPawnControlForked", "Better Pawn Control Forked", "SeldeTor_OverlapWhatBpc"),
-            new OverlapMod("defaults.ModAuthorC", "ModAuthorC's Defaults", "SeldeTor_OverlapWhatDefaults"),
-            new OverlapMod("ModAuthorD.automaticslaveoutfit", "Automatic Slave Outfit", "SeldeTor_OverlapWhatSlaveOutfit"),
-            new OverlapMod("ModAuthorE.PrisonerDefaults", "PrisonerDefaults", "SeldeTor_OverlapWhatPrisoner"),
+            new OverlapMod(Compat.BetterPawnControl, "Better Pawn Control", "SeldeTor_OverlapWhatBpc"),
+            new OverlapMod(Compat.BetterPawnControlForked, "Better Pawn Control Forked", "SeldeTor_OverlapWhatBpc"),
+            new OverlapMod(Compat.Defaults1trickPwnyta, "ModAuthorC's Defaults", "SeldeTor_OverlapWhatDefaults"),
+            new OverlapMod(Compat.AutomaticSlaveOutfit, "Automatic Slave Outfit", "SeldeTor_OverlapWhatSlaveOutfit"),
+            new OverlapMod(Compat.PrisonerDefaults, "PrisonerDefaults", "SeldeTor_OverlapWhatPrisoner"),
         };
 
         /// <summary>Package ids treated as active in addition to the detected ones.</summary>

@@ -38,7 +38,7 @@ namespace SeldeTor
 		private static System.Func<object> ensureDatabase;
 
 		/// <summary>Whether Weapons Tab Reborn is loaded; looked up once.</summary>
-		public static bool ModActive => modActive ??= Compat.IsActive("examplemodder.WeaponsTab");
+		public static bool ModActive => modActive ??= Compat.IsActive(Compat.WeaponsTab);
 
 		/// <summary>
 		/// Checking ModActive first means binding is only tried when the mod is present.

@@ -47,6 +47,24 @@ namespace SeldeTor.Tests
 
         public static Caste CasteNamed(string label) => Comp.Castes.First(c => c.label == label);
 
+        /// <summary>
+        /// A new session with only these mods and DLC active beside this one: the game's defs
+        /// follow the DLC, and the mod's once-a-session lookups of other mods are made again.
+        /// </summary>
+        public static void Restart(params string[] activeMods)
+        {
+            LoadMod();
+            foreach (var mod in ModLister.ActiveMods.Where(m => m.PackageId != GameStart.Mod.Content.PackageId).ToList())
+                ModLister.SetActive(mod.PackageId, false);
+            GameStart.ActivateMods(activeMods);
+            foreach (var (type, field, value) in new (System.Type, string, object)[]
+            {
+                (typeof(WeaponsTab), "modActive", null), (typeof(WeaponsTab), "bound", false), (typeof(WeaponsTab), "bindFailed", false),
+                (typeof(WorkSlot), "detectionDone", false), (typeof(WorkSlot), "detectedManager", null), (typeof(OverlapWarnings), "detected", null),
+            })
+                HarmonyLib.AccessTools.Field(type, field).SetValue(null, value);
+        }
+
         public static Faction Pirates => Current.Game.factionManager.AllFactions.First(f => !f.IsPlayer);
 
         /// <summary>A new pawn of a faction on the example's map.</summary>
