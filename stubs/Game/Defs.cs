@@ -187,7 +187,9 @@ namespace RimWorld
 
     public class TimeAssignmentDef : Def
     {
-        public Texture2D ColorTexture { get; } = new Texture2D();
+        private Texture2D colorTexture;
+        /// <summary>Blank, named after the def, so a drawn schedule reads as its assignments.</summary>
+        public Texture2D ColorTexture => colorTexture ??= new Texture2D { name = defName };
     }
 
     public class DrugPolicyDef : Def { }

@@ -48,7 +48,8 @@ namespace RimWorld
             float y = 0f;
             using (new TextBlock(GameFont.Medium)) Widgets.Label(new Rect(0f, 0f, inRect.width, 35f), TitleKey.Translate());
             y = 36f;
-            using (new TextBlock(GameFont.Tiny)) Widgets.Label(inRect, ref y, TipKey.Translate());
+            if (!TipKey.NullOrEmpty())
+                using (new TextBlock(GameFont.Tiny)) Widgets.Label(inRect, ref y, TipKey.Translate());
 
             if (Widgets.ButtonText(new Rect(0f, 74f, 200f, 32f), SelectedPolicy?.label ?? "SelectPolicy".Translate()))
             {

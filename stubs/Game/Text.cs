@@ -15,7 +15,8 @@ namespace Verse
         private readonly string raw;
         public TaggedString(string raw) { this.raw = raw; }
         public string RawText => raw ?? "";
-        public static implicit operator string(TaggedString s) => s.RawText;
+        // A null string that became a TaggedString (e.g. `c ? null : key.Translate()`) stays null.
+        public static implicit operator string(TaggedString s) => s.raw;
         public static implicit operator TaggedString(string s) => new TaggedString(s);
         public override string ToString() => RawText;
     }

@@ -87,7 +87,13 @@ namespace Verse
         {
             Event.current = new Event { type = type, button = 0, mousePosition = MousePosition, delta = new Vector2(0f, delta) };
             var windows = Verse.Find.WindowStack.Windows.ToList();
-            input = windows.LastOrDefault(w => w.windowRect.Contains(MousePosition));
+            // The top window under the mouse takes the input, unless a window above absorbs the input around it.
+            input = null;
+            for (int i = windows.Count - 1; i >= 0; i--)
+            {
+                if (windows[i].windowRect.Contains(MousePosition)) { input = windows[i]; break; }
+                if (windows[i].absorbInputAroundWindow) break;
+            }
             if (type == EventType.MouseDown && windows.Count > 0 && windows[windows.Count - 1] != input && windows[windows.Count - 1].closeOnClickedOutside)
                 windows[windows.Count - 1].Close();
             drawing = new List<Element>();
@@ -150,12 +156,18 @@ namespace Verse
             Frame();
         }
 
-        /// <summary>With the button held, moves onto another element and draws the drag.</summary>
+        /// <summary>With the button held, moves onto another element and draws the drag, a frame every few pixels on the way.</summary>
         public static void DragTo(string text, string kind = null, string near = null, int nth = 0)
         {
             var element = Find(text, kind, near, nth);
-            MousePosition = element.rect.center;
-            Frame(EventType.MouseDrag);
+            var from = MousePosition;
+            var to = element.rect.center;
+            int steps = Math.Max(1, (int)Math.Ceiling(Math.Max(Math.Abs(to.x - from.x), Math.Abs(to.y - from.y)) / 8f));
+            for (int i = 1; i <= steps; i++)
+            {
+                MousePosition = new Vector2(from.x + (to.x - from.x) * i / steps, from.y + (to.y - from.y) * i / steps);
+                Frame(EventType.MouseDrag);
+            }
         }
 
         public static void Click(string text, string kind = null, string near = null, int nth = 0, float xFraction = 0.5f)
@@ -173,7 +185,7 @@ namespace Verse
         public static string Screen()
         {
             var sb = new StringBuilder();
-            foreach (var element in LastFrame.Where(e => e.kind != "tip" && e.kind != "texture" && e.Visible)) sb.AppendLine(element.ToString());
+            foreach (var element in LastFrame.Where(e => e.kind != "tip" && (e.kind != "texture" || e.text != null) && e.Visible)) sb.AppendLine(element.ToString());
             return sb.ToString();
         }
     }

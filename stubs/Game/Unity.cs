@@ -50,7 +50,10 @@ namespace UnityEngine
         public static float Min(float a, float b) => Math.Min(a, b);
     }
 
-    public class Object { }
+    public class Object
+    {
+        public string name;
+    }
 
     /// <summary>Textures are blank: nothing is rendered.</summary>
     public class Texture2D : Object { }
@@ -78,6 +81,6 @@ namespace UnityEngine
     public static class GUI
     {
         public static Color color = Color.white;
-        public static void DrawTexture(Rect rect, Texture2D texture) => Verse.UIHost.Record("texture", rect, null);
+        public static void DrawTexture(Rect rect, Texture2D texture) => Verse.UIHost.Record("texture", rect, texture?.name);
     }
 }
