@@ -46,5 +46,14 @@ namespace SeldeTor.Tests
         public static Pawn PawnNamed(string name) => Current.Game.AllPawns.First(p => p.LabelShort == name);
 
         public static Caste CasteNamed(string label) => Comp.Castes.First(c => c.label == label);
+
+        /// <summary>Closes every window, opens this one and draws a frame.</summary>
+        public static T Open<T>(T window) where T : Window
+        {
+            Find.WindowStack.Clear();
+            Find.WindowStack.Add(window);
+            UIHost.Frame();
+            return window;
+        }
     }
 }
