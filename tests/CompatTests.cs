@@ -10,12 +10,6 @@ namespace SeldeTor.Tests
     /// <summary>Settings that apply at once, other mods found by their ids, and DLC that come and go.</summary>
     public class CompatTests
     {
-        private static void Draw(Window window)
-        {
-            Find.WindowStack.Add(window);
-            UIHost.Frame();
-        }
-
         [Fact]
         public void TurningTheColumnOffAndOnInTheSettingsChangesTheTablesAtOnce()
         {
@@ -38,10 +32,9 @@ namespace SeldeTor.Tests
                 Host.NewGame();
                 int rifles = LoadoutDictionary.AddLoadout("Rifles");
                 var colonist = Host.CasteNamed("Colonist");
-                Draw(new Dialog_ModSettings(Example.GameStart.Mod));
+                Host.Open(new Dialog_ModSettings(Example.GameStart.Mod));
                 Assert.True(UIHost.Shows("SeldeTor_SettingWeaponLoadout".Translate()));
-                Find.WindowStack.Clear();
-                Draw(new Dialog_ManageCastes(colonist));
+                Host.Open(new Dialog_ManageCastes(colonist));
                 UIHost.Click("SeldeTor_Unmanaged".Translate(), "dropdown", near: "SeldeTor_SlotLoadout".Translate());
                 UIHost.Click("Rifles", "option");
                 Assert.Equal(rifles, colonist.LoadoutId);
@@ -58,7 +51,7 @@ namespace SeldeTor.Tests
             }
             Host.NewGame();
             Assert.False(WeaponsTab.ModActive);
-            Draw(new Dialog_ManageCastes(Host.CasteNamed("Colonist")));
+            Host.Open(new Dialog_ManageCastes(Host.CasteNamed("Colonist")));
             Assert.False(UIHost.Shows("SeldeTor_SlotLoadout".Translate()));
         }
 
@@ -75,9 +68,9 @@ namespace SeldeTor.Tests
                 CasteManager.ApplyToAll(colonist);
                 Assert.Equal(3, alice.workSettings.GetPriority(DefDatabase<WorkTypeDef>.GetNamed("Cooking")));
                 var note = "SeldeTor_WorkManagerActive".Translate("Work Tab").ToString();
-                Draw(new Dialog_ModSettings(Example.GameStart.Mod));
+                Host.Open(new Dialog_ModSettings(Example.GameStart.Mod));
                 Assert.True(UIHost.Shows(note));
-                Draw(new Dialog_ManageCastes(colonist));
+                Host.Open(new Dialog_ManageCastes(colonist));
                 Assert.True(UIHost.Shows(note));
             }
             finally
@@ -120,7 +113,7 @@ namespace SeldeTor.Tests
                 Dialog_ManageCastes.PaintHour(colonist, 7, TimeAssignmentDefOf.Meditate);
                 CasteManager.SetWorkPriority(colonist, "Childcare", 2);
                 Assert.Same(TimeAssignmentDefOf.Meditate, Host.PawnNamed("Alice").timetable.times[7]);
-                Draw(new Dialog_ManageCastes(colonist));
+                Host.Open(new Dialog_ManageCastes(colonist));
                 Assert.Contains(UIHost.LastFrame, e => e.kind == "brush" && e.text == "Meditate");
                 GameDataSaveLoader.SaveGame(save);
             }
@@ -130,7 +123,7 @@ namespace SeldeTor.Tests
             }
             GameDataSaveLoader.LoadGame(save);
             var caste = Host.CasteNamed("Colonist");
-            Draw(new Dialog_ManageCastes(caste));
+            Host.Open(new Dialog_ManageCastes(caste));
             Assert.DoesNotContain(UIHost.LastFrame, e => e.kind == "brush" && e.text == "Meditate");
             Assert.Equal("Meditate", caste.Schedule[7]);
             Assert.Equal(2, caste.WorkPriorityOf("Childcare"));

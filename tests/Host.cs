@@ -69,5 +69,14 @@ namespace SeldeTor.Tests
 
         /// <summary>A new pawn of a faction on the example's map.</summary>
         public static Pawn Spawn(string name, Faction faction) => GenSpawn.Spawn(PawnGenerator.GeneratePawn(name, faction), GameStart.Map);
+
+        /// <summary>Closes every window, opens this one and draws a frame.</summary>
+        public static T Open<T>(T window) where T : Window
+        {
+            Find.WindowStack.Clear();
+            Find.WindowStack.Add(window);
+            UIHost.Frame();
+            return window;
+        }
     }
 }
