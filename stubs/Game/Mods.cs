@@ -55,7 +55,7 @@ namespace Verse
     {
         public Mod Mod;
         public virtual void ExposeData() { }
-        public void Write() => LoadedModManager.WriteModSettings(Mod.Content.PackageId, GetType().Name, this);
+        public void Write() => LoadedModManager.WriteModSettings(Mod.Content.PackageId, Mod.GetType().Name, this);
     }
 
     public abstract class Mod
