@@ -65,12 +65,15 @@ namespace Verse
     {
         public int uniqueID;
         public MapPawns mapPawns = new MapPawns();
+        public List<Corpse> corpses = new List<Corpse>();
 
         public void ExposeData()
         {
             Scribe_Values.Look(ref uniqueID, "uniqueID");
             Scribe_Collections.Look(ref mapPawns.AllPawns, "pawns", LookMode.Deep);
             if (Scribe.mode == LoadSaveMode.LoadingVars) foreach (var pawn in mapPawns.AllPawns) pawn.holder = this;
+            Scribe_Collections.Look(ref corpses, "corpses", LookMode.Deep);
+            if (Scribe.mode == LoadSaveMode.LoadingVars) foreach (var corpse in corpses) corpse.holder = this;
         }
         public IThingHolder ParentHolder => Find.World;
         public string GetUniqueLoadID() => "Map_" + uniqueID;
@@ -99,9 +102,17 @@ namespace Verse
         public bool IsFlesh = true;
     }
 
+    /// <summary>A dead pawn's body on a map; it holds the pawn, in the save too.</summary>
     public class Corpse : Thing
     {
         public Pawn InnerPawn;
+
+        public override void ExposeData()
+        {
+            base.ExposeData();
+            Scribe_Deep.Look(ref InnerPawn, "innerPawn");
+            if (Scribe.mode == LoadSaveMode.LoadingVars && InnerPawn != null) InnerPawn.Corpse = this;
+        }
     }
 
     public class Pawn : Thing
@@ -233,6 +244,7 @@ namespace Verse
                 DeSpawn();
                 Corpse = new Corpse { InnerPawn = this, def = "Corpse" };
                 Corpse.holder = map;
+                map.corpses.Add(Corpse);
             }
         }
     }
