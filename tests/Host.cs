@@ -46,5 +46,23 @@ namespace SeldeTor.Tests
         public static Pawn PawnNamed(string name) => Current.Game.AllPawns.First(p => p.LabelShort == name);
 
         public static Caste CasteNamed(string label) => Comp.Castes.First(c => c.label == label);
+
+        /// <summary>Saves the game, lets the test edit the XML as another version might have written it, and loads it into a new game.</summary>
+        public static Game SaveAndLoad(Action<System.Xml.Linq.XDocument> edit = null)
+        {
+            Directory.CreateDirectory(LoadedModManager.ConfigFolder); // this run's own folder
+            var file = Path.Combine(LoadedModManager.ConfigFolder, "save.xml");
+            GameDataSaveLoader.SaveGame(file);
+            if (edit != null)
+            {
+                var doc = System.Xml.Linq.XDocument.Load(file);
+                edit(doc);
+                doc.Save(file);
+            }
+            Messages.Recorded.Clear();
+            var game = GameDataSaveLoader.LoadGame(file);
+            LongEventHandler.Finish();
+            return game;
+        }
     }
 }
