@@ -88,11 +88,7 @@ namespace SeldeTor.Tests
                 Host.NewGame();
                 Assert.Contains("Better Pawn Control", OverlapWarnings.SettingsText());
                 Assert.Single(Messages.Recorded, m => m.type == MessageTypeDefOf.CautionInput && m.text.Contains("PrisonerDefaults"));
-                var save = Path.GetTempFileName();
-                GameDataSaveLoader.SaveGame(save);
-                Messages.Recorded.Clear();
-                GameDataSaveLoader.LoadGame(save);
-                LongEventHandler.Finish();
+                Host.SaveAndLoad();
                 Assert.DoesNotContain(Messages.Recorded, m => m.type == MessageTypeDefOf.CautionInput);
             }
             finally
@@ -104,7 +100,7 @@ namespace SeldeTor.Tests
         [Fact]
         public void ScheduleHoursAndWorkTypesOfAnInactiveDlcAreKeptNamedAndForgotten()
         {
-            var save = Path.GetTempFileName();
+            var save = Path.Combine(Path.GetTempPath(), "seldetor-dlc-" + System.Guid.NewGuid().ToString("N") + ".xml");
             Host.Restart("Ludeon.RimWorld.Royalty", "Ludeon.RimWorld.Biotech");
             try
             {
