@@ -43,6 +43,7 @@ namespace SeldeTor.Tests
         public void SaveAndLoadKeepCastesMembershipsRowsQueueFormerCastesAndFlags()
         {
             OverlapWarnings.SimulatedActive.Add(OverlapWarnings.Mods[0].PackageId);
+            Host.Restart(Compat.WeaponsTab);
             try
             {
                 var game = Host.NewGame();
@@ -56,7 +57,7 @@ namespace SeldeTor.Tests
                 CasteManager.SetWorkPriority(guard, "Hunting", 1);
                 CasteManager.SetWorkPriority(guard, "Cleaning", 0);
                 CasteManager.SetWorkStartFromNothing(guard, true);
-                typeof(Caste).GetField("loadoutId", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(guard, 2); // as Weapons Tab would
+                CasteManager.SetSlot(guard, CasteSlot.Loadout, WeaponsTabReborn.LoadoutDictionary.AddLoadout("Pikes"));
                 CasteManager.SetDefault(guard);
                 CasteManager.SetJoinRow(JoinReason.BoughtColonist, JoinRowMode.SpecificCaste, guard);
                 CasteManager.Assign(Host.PawnNamed("Alice"), guard, false, JoinReason.Manual);
@@ -78,7 +79,11 @@ namespace SeldeTor.Tests
                 Assert.All(Host.Comp.Memberships.Keys, p => Assert.Contains(p, loaded.AllPawns.Append(loaded.Maps[0].corpses[0].InnerPawn)));
                 Assert.Empty(Messages.Recorded); // first-load and overlap messages were shown before the save
             }
-            finally { OverlapWarnings.SimulatedActive.Clear(); }
+            finally
+            {
+                OverlapWarnings.SimulatedActive.Clear();
+                Host.Restart();
+            }
         }
 
         [Fact]
