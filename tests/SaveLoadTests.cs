@@ -42,8 +42,7 @@ namespace SeldeTor.Tests
         [Fact]
         public void SaveAndLoadKeepCastesMembershipsRowsQueueFormerCastesAndFlags()
         {
-            OverlapWarnings.SimulatedActive.Add(OverlapWarnings.Mods[0].PackageId);
-            Host.Restart(Compat.WeaponsTab);
+            Host.Restart(Compat.WeaponsTab, OverlapWarnings.Mods[0].PackageId);
             try
             {
                 var game = Host.NewGame();
@@ -81,7 +80,6 @@ namespace SeldeTor.Tests
             }
             finally
             {
-                OverlapWarnings.SimulatedActive.Clear();
                 Host.Restart();
             }
         }
