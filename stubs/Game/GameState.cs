@@ -121,12 +121,13 @@ namespace Verse
         }
 
         /// <summary>Every pawn the game holds: on maps, in caravans and transporters, and in the world.</summary>
-        public IEnumerable<Pawn> AllPawns =>
+        public IEnumerable<Pawn> AllPawns => MapsCaravansAndTransportersPawns.Concat(World.worldPawns.AllPawns).Distinct();
+
+        /// <summary>The pawns on maps, in caravans and in travelling transporters.</summary>
+        public IEnumerable<Pawn> MapsCaravansAndTransportersPawns =>
             Maps.SelectMany(m => m.mapPawns.AllPawns)
                 .Concat(World.caravans.SelectMany(c => c.pawns))
-                .Concat(World.travellingTransporters.SelectMany(t => t.transporters.SelectMany(i => i.pawns)))
-                .Concat(World.worldPawns.AllPawns)
-                .Distinct();
+                .Concat(World.travellingTransporters.SelectMany(t => t.transporters.SelectMany(i => i.pawns)));
 
         /// <summary>Host: after a new game is made, as the game does.</summary>
         public void InitNewGame()
@@ -261,10 +262,7 @@ namespace RimWorld
     {
         private static IEnumerable<Pawn> AllMapsCaravansAndTravellingTransporters_Alive =>
             Current.Game == null ? Enumerable.Empty<Pawn>() :
-            Current.Game.Maps.SelectMany(m => m.mapPawns.AllPawns)
-                .Concat(Find.World.caravans.SelectMany(c => c.pawns))
-                .Concat(Find.World.travellingTransporters.SelectMany(t => t.transporters.SelectMany(i => i.pawns)))
-                .Where(p => !p.Dead).Distinct();
+            Current.Game.MapsCaravansAndTransportersPawns.Where(p => !p.Dead).Distinct();
 
         public static List<Pawn> AllMapsCaravansAndTravellingTransporters_Alive_OfPlayerFaction =>
             AllMapsCaravansAndTravellingTransporters_Alive.Where(p => p.Faction != null && p.Faction == Faction.OfPlayerSilentFail).ToList();
