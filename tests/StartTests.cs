@@ -13,11 +13,13 @@ namespace SeldeTor.Tests
             Host.LoadMod();
             var game = Host.NewGame();
             Assert.Contains("Message: [SeldeTor] 6 patches applied", Host.StartLog);
+            Assert.DoesNotContain(Host.StartLog, e => e.StartsWith("Warning") || e.StartsWith("Error"));
             Assert.NotNull(HarmonyLib.Harmony.GetPatchInfo(typeof(Pawn).GetMethod(nameof(Pawn.SetFaction))));
             var column = DefDatabase<PawnColumnDef>.GetNamed("SeldeTor_Caste");
             Assert.Equal(typeof(PawnColumnWorker_SolvitroCaste), column.workerClass);
             foreach (var table in new[] { PawnTableDefOf.Assign, PawnTableDefOf.Restrict, PawnTableDefOf.Work })
                 Assert.Single(table.columns, column);
+            Assert.Equal("HostilityResponse", PawnTableDefOf.Assign.columns[PawnTableDefOf.Assign.columns.IndexOf(column) + 1].defName);
             Assert.Equal("Timetable", PawnTableDefOf.Restrict.columns[PawnTableDefOf.Restrict.columns.IndexOf(column) - 1].defName);
             Assert.Equal("CopyPasteWorkPriorities", PawnTableDefOf.Work.columns[PawnTableDefOf.Work.columns.IndexOf(column) + 1].defName);
 

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Xml.Linq;
+using System.Xml.XPath;
 using RimWorld;
 using UnityEngine;
 
@@ -146,6 +147,39 @@ namespace Verse
                     }
                     typeof(DefDatabase<>).MakeGenericType(type).GetMethod("Add").Invoke(null, new object[] { def });
                 }
+            }
+        }
+
+        /// <summary>
+        /// Applies a mod's Patches/*.xml to the game's defs, as the game does before it builds them:
+        /// only PatchOperationInsert (xpath, value, order), on an XML view of the pawn tables' defName
+        /// and columns that is read back once the patches ran.
+        /// </summary>
+        public static void ApplyPatches(string folder)
+        {
+            if (!System.IO.Directory.Exists(folder)) return;
+            var tables = DefDatabase<PawnTableDef>.AllDefsListForReading;
+            var view = new XDocument(new XElement("Defs", tables.Select(t => new XElement("PawnTableDef",
+                new XElement("defName", t.defName), new XElement("columns", t.columns.Select(c => new XElement("li", c.defName)))))));
+            foreach (var file in System.IO.Directory.GetFiles(folder, "*.xml", System.IO.SearchOption.AllDirectories))
+            {
+                foreach (var operation in XDocument.Load(file).Root.Elements("Operation"))
+                {
+                    if ((string)operation.Attribute("Class") != "PatchOperationInsert") throw new NotSupportedException("Patch operation " + (string)operation.Attribute("Class"));
+                    string xpath = operation.Element("xpath").Value;
+                    var targets = view.XPathSelectElements(xpath).ToList();
+                    if (targets.Count == 0) Log.Error("Patch operation PatchOperationInsert(" + xpath + ") failed in " + file);
+                    foreach (var target in targets)
+                    {
+                        var value = operation.Element("value").Elements();
+                        if ((string)operation.Element("order") == "Append") target.AddAfterSelf(value); else target.AddBeforeSelf(value);
+                    }
+                }
+            }
+            foreach (var element in view.Root.Elements())
+            {
+                var table = DefDatabase<PawnTableDef>.GetNamed(element.Element("defName").Value);
+                table.columns = element.Element("columns").Elements().Select(li => DefDatabase<PawnColumnDef>.GetNamed(li.Value)).ToList();
             }
         }
 

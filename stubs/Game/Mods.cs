@@ -104,7 +104,7 @@ namespace Verse
         }
 
         /// <summary>
-        /// Loads a mod folder as the game does: About/About.xml, Defs/, Languages/English/Keyed/,
+        /// Loads a mod folder as the game does: About/About.xml, Defs/, Patches/, Languages/English/Keyed/,
         /// then builds every Mod subclass of the given assembly with the folder's content pack.
         /// </summary>
         public static ModContentPack LoadMod(string rootDir, Assembly assembly)
@@ -118,6 +118,7 @@ namespace Verse
             };
             ModLister.SetActive(pack.PackageId, true, pack.Name);
             DirectXmlLoader.LoadDefs(Path.Combine(rootDir, "Defs"));
+            DirectXmlLoader.ApplyPatches(Path.Combine(rootDir, "Patches"));
             LanguageDatabase.LoadKeyed(Path.Combine(rootDir, "Languages", "English", "Keyed"));
             foreach (var type in assembly.GetTypes().Where(t => typeof(Mod).IsAssignableFrom(t) && !t.IsAbstract))
             {
