@@ -125,6 +125,8 @@ namespace SeldeTor.Tests
             Assert.Equal(2, caste.WorkPriorityOf("Childcare"));
             Assert.Contains("Royalty", Dialog_ManageCastes.ScheduleDlcNote(caste));
             Assert.Contains("Biotech", Dialog_ManageCastes.WorkDlcNote(caste));
+            Dialog_ManageCastes.PaintHour(caste, 12, TimeAssignmentDefOf.Work); // the members still follow the caste
+            Assert.All(CasteManager.LiveMembers(caste), p => Assert.Same(TimeAssignmentDefOf.Work, p.timetable.times[12]));
             var bruno = Host.PawnNamed("Bruno");
             CasteManager.ResetToCaste(bruno);
             Assert.Same(TimeAssignmentDefOf.Anything, bruno.timetable.times[7]);

@@ -75,6 +75,7 @@ namespace SeldeTor.Tests
                 guard = Host.CasteNamed("Guard");
                 Assert.Same(loaded.outfitDatabase.AllOutfits[1], guard.ApparelPolicy);
                 Assert.Same(Host.PawnNamed("Chen"), Host.Comp.JoinQueue[0].pawn);
+                Assert.Equal("Guard", PawnColumnWorker_SolvitroCaste.CellLabel(Host.PawnNamed("Alice"))); // its loadout came back too
                 Assert.All(Host.Comp.Memberships.Keys, p => Assert.Contains(p, loaded.AllPawns.Append(loaded.Maps[0].corpses[0].InnerPawn)));
                 Assert.Empty(Messages.Recorded); // first-load and overlap messages were shown before the save
             }

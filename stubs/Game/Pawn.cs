@@ -182,6 +182,8 @@ namespace Verse
             Scribe_References.Look(ref reading.CurrentPolicy, "readingPolicy");
             Scribe_Values.Look(ref playerSettings.medCare, "medCare", MedicalCareCategory.Best, true);
             Scribe_Collections.Look(ref timetable.times, "timetable", LookMode.Def);
+            // An hour whose assignment is not loaded (a DLC that is off) becomes Anything, as in the game.
+            if (Scribe.mode == LoadSaveMode.LoadingVars) timetable.times = timetable.times.Select(t => t ?? TimeAssignmentDefOf.Anything).ToList();
             Scribe_Collections.Look(ref workSettings.priorities, "workPriorities", LookMode.Value, LookMode.Value);
         }
 

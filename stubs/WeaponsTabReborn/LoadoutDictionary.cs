@@ -1,5 +1,6 @@
 // Stand-in for the Weapons Tab Reborn mod's loadout API (not that mod's code): real loadouts,
-// name to id, and each pawn's loadout, which the host can add to and remove from.
+// name to id, and each pawn's loadout, which the host can add to and remove from. They are the
+// game's: a GameComponent holds them and saves them with the game.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -7,18 +8,27 @@ using Verse;
 
 namespace WeaponsTabReborn
 {
-    public class LoadoutDatabase
+    public class LoadoutDatabase : GameComponent
     {
-        public readonly Dictionary<string, int> loadouts = new Dictionary<string, int> { { "Default", 0 } };
-        public readonly Dictionary<Pawn, int> pawnLoadouts = new Dictionary<Pawn, int>();
+        public Dictionary<string, int> loadouts = new Dictionary<string, int> { { "Default", 0 } };
+        public Dictionary<Pawn, int> pawnLoadouts = new Dictionary<Pawn, int>();
         public int nextId = 1;
+        private List<Pawn> pawnKeys;
+        private List<int> loadoutValues;
+
+        public LoadoutDatabase(Game game) { }
+
+        public override void ExposeData()
+        {
+            Scribe_Collections.Look(ref loadouts, "loadouts", LookMode.Value, LookMode.Value);
+            Scribe_Collections.Look(ref pawnLoadouts, "pawnLoadouts", LookMode.Reference, LookMode.Value, ref pawnKeys, ref loadoutValues);
+            Scribe_Values.Look(ref nextId, "nextId", 1);
+        }
     }
 
     public static class LoadoutDictionary
     {
-        private static LoadoutDatabase database;
-
-        public static LoadoutDatabase GetCurrentLoadoutDatabase() => database ??= new LoadoutDatabase();
+        public static LoadoutDatabase GetCurrentLoadoutDatabase() => Current.Game.GetComponent<LoadoutDatabase>();
 
         public static Dictionary<string, int> BPC_GetWeaponsLoadoutsDatabase() => GetCurrentLoadoutDatabase().loadouts;
 
