@@ -539,7 +539,7 @@ namespace SeldeTor {
             // The selector is given two brush widths across.
             TimeAssignmentSelector.DrawTimeAssignmentSelectorGrid(new Rect(ValueX, y, brushWidth * 2f, 58f));
 
-            y += RowHeight + RowGap;
+            y += 58f + RowGap;
 
             // The hour numbers, one over each cell.
             float cellWidth = (width - ValueX) / 24f;

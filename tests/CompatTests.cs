@@ -111,6 +111,7 @@ namespace SeldeTor.Tests
                 Assert.Same(TimeAssignmentDefOf.Meditate, Host.PawnNamed("Alice").timetable.times[7]);
                 Host.Open(new Dialog_ManageCastes(colonist));
                 Assert.Contains(UIHost.LastFrame, e => e.kind == "brush" && e.text == "Meditate");
+                WindowTests.AssertBrushesClearOfTheSchedule();
                 GameDataSaveLoader.SaveGame(save);
             }
             finally

@@ -12,6 +12,15 @@ namespace SeldeTor.Tests
     {
         private static WorkTypeDef Cooking => DefDatabase<WorkTypeDef>.GetNamed("Cooking");
 
+        /// <summary>No brush of the schedule's selector covers an hour number or a schedule cell.</summary>
+        internal static void AssertBrushesClearOfTheSchedule()
+        {
+            var brushes = UIHost.LastFrame.Where(e => e.kind == "brush").ToList();
+            var schedule = UIHost.LastFrame.Where(e => e.kind == "texture" || e.kind == "label" && int.TryParse(e.text, out _)).ToList();
+            Assert.NotEmpty(brushes);
+            Assert.DoesNotContain(brushes, b => schedule.Any(s => s.rect.x < b.rect.xMax && b.rect.x < s.rect.xMax && s.rect.y < b.rect.yMax && b.rect.y < s.rect.yMax));
+        }
+
         [Fact]
         public void ManageCastesEditsCastesAndReachesTheirMembers()
         {
@@ -41,6 +50,7 @@ namespace SeldeTor.Tests
             UIHost.Click("X", "button", nth: 1);
 
             // Hours painted by dragging the Joy brush across 12 to 14.
+            AssertBrushesClearOfTheSchedule();
             UIHost.Click("Joy", "brush");
             UIHost.MoveTo(null, "texture", nth: 12);
             UIHost.Press();

@@ -128,7 +128,8 @@ namespace RimWorld
         public static void DrawTimeAssignmentSelectorGrid(Rect rect)
         {
             var defs = DefDatabase<TimeAssignmentDef>.AllDefsListForReading;
-            float width = rect.width / 2f, height = rect.height / 2f;
+            // Two brushes a row, every row inside the rect.
+            float width = rect.width / 2f, height = rect.height / Math.Max(1, (defs.Count + 1) / 2);
             for (int i = 0; i < defs.Count; i++)
             {
                 var button = new Rect(rect.x + (i % 2) * width, rect.y + (i / 2) * height, width, height);
