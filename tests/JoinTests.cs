@@ -178,18 +178,24 @@ namespace SeldeTor.Tests
             Assert.True(chen.IsCaravanMember());
             var dax = Host.PawnNamed("Dax");
             dax.ExitMap(false);
+            var bruno = Host.PawnNamed("Bruno");
+            Host.Pirates.kidnapped.Kidnap(bruno, null);
             Tick();
             Assert.NotNull(Host.Comp.CasteOf(chen));
             Assert.Null(Host.Comp.MembershipOf(dax));
+            Assert.NotNull(Host.Comp.CasteOf(bruno));
 
             var podded = Host.Spawn("Kai", Host.Pirates);
             var walking = Host.Spawn("Lu", Host.Pirates);
-            foreach (var prisoner in new[] { podded, walking }) prisoner.guest.SetGuestStatus(Faction.OfPlayer, GuestStatus.Prisoner);
+            var caravanned = Host.Spawn("Ota", Host.Pirates);
+            foreach (var prisoner in new[] { podded, walking, caravanned }) prisoner.guest.SetGuestStatus(Faction.OfPlayer, GuestStatus.Prisoner);
             Tick();
+            caravanned.ExitMap(true); // the colony's prisoners travel in its caravans
             new ActiveTransporterInfo { parent = GameStart.Map }.Load(podded);
             MapDeiniter.Deinit(GameStart.Map);
             Tick();
             Assert.NotNull(Host.Comp.CasteOf(podded));
+            Assert.NotNull(Host.Comp.CasteOf(caravanned));
             Assert.Null(Host.Comp.MembershipOf(walking));
             Assert.NotNull(Host.Comp.CasteOf(Host.PawnNamed("Alice")));
 
@@ -210,10 +216,17 @@ namespace SeldeTor.Tests
             var bruno = Host.PawnNamed("Bruno");
             bruno.SetFaction(Host.Pirates);
             bruno.Kill();
+            var destroyed = Host.PawnNamed("Alice");
+            var discarded = Host.PawnNamed("Chen");
+            destroyed.Destroy();
+            discarded.Discard();
             Tick();
             Assert.NotNull(Host.Comp.MembershipOf(bruno));
+            Assert.NotNull(Host.Comp.MembershipOf(destroyed));
             Tick(GameComponent_SeldeTor.SweepInterval);
             Assert.Null(Host.Comp.MembershipOf(bruno));
+            Assert.Null(Host.Comp.MembershipOf(destroyed));
+            Assert.Null(Host.Comp.MembershipOf(discarded));
         }
     }
 }

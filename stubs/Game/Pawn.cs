@@ -199,13 +199,13 @@ namespace Verse
 
         internal void SetFactionRaw(Faction faction) => factionInt = faction;
 
-        /// <summary>Leaves its map: into a caravan of its faction when allowed, else to the world.</summary>
+        /// <summary>Leaves its map: into a caravan when allowed (the player's pawns and prisoners), else to the world.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ExitMap(bool allowedToJoinOrCreateCaravan)
         {
             if (!Spawned) throw new InvalidOperationException(name + " is not on a map.");
             DeSpawn();
-            if (allowedToJoinOrCreateCaravan && Faction != null && Faction.IsPlayer)
+            if (allowedToJoinOrCreateCaravan && (Faction != null && Faction.IsPlayer || IsPrisonerOfColony))
             {
                 var caravan = new Caravan();
                 Find.World.caravans.Add(caravan);
