@@ -76,7 +76,7 @@ namespace Verse
     }
 
     [Flags]
-    public enum WorkTags { None = 0, ManualDumb = 1, ManualSkilled = 2, Violent = 4, Caring = 8, Social = 16, Intellectual = 32, Animals = 64, Artistic = 128, Crafting = 256, Cooking = 512, Firefighting = 1024, Cleaning = 2048, Hauling = 4096, PlantWork = 8192, Mining = 16384 }
+    public enum WorkTags { None = 0, ManualSkilled = 2 }
 
     public class WorkTypeDef : Def
     {
@@ -256,11 +256,6 @@ namespace RimWorld
     [DefOf]
     public static class WorkTypeDefOf
     {
-        public static WorkTypeDef Firefighter;
-        public static WorkTypeDef Doctor;
-        public static WorkTypeDef Cooking;
-        public static WorkTypeDef Growing;
-        public static WorkTypeDef Research;
         [MayRequire("Ludeon.RimWorld.Biotech")]
         public static WorkTypeDef Childcare;
     }

@@ -19,7 +19,6 @@ namespace Verse
 
     public class ModContentPack
     {
-        public string RootDir;
         public string PackageId;
         public string Name;
     }
@@ -48,7 +47,6 @@ namespace Verse
         public static bool RoyaltyActive => IsActive("Ludeon.RimWorld.Royalty");
         public static bool IdeologyActive => IsActive("Ludeon.RimWorld.Ideology");
         public static bool BiotechActive => IsActive("Ludeon.RimWorld.Biotech");
-        public static bool OdysseyActive => IsActive("Ludeon.RimWorld.Odyssey");
     }
 
     public abstract class ModSettings : IExposable
@@ -112,7 +110,6 @@ namespace Verse
             var about = XDocument.Load(Path.Combine(rootDir, "About", "About.xml")).Root;
             var pack = new ModContentPack
             {
-                RootDir = rootDir,
                 PackageId = about.Element("packageId")?.Value,
                 Name = about.Element("name")?.Value,
             };

@@ -32,7 +32,6 @@ namespace RimWorld
         public void SetDisallowAll() => allowed.Clear();
         public void SetAllow(ThingDef def, bool allow) => Set(def.defName, allow);
         public void SetAllow(SpecialThingFilterDef def, bool allow) => Set(def.defName, allow);
-        public bool Allows(ThingDef def) => allowed.Contains(def.defName);
         private void Set(string name, bool allow) { if (allow) allowed.Add(name); else allowed.Remove(name); }
         public void CopyAllowancesFrom(ThingFilter other) => allowed = new HashSet<string>(other.allowed);
 

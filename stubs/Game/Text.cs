@@ -39,7 +39,6 @@ namespace Verse
 
     public class LoadedLanguage
     {
-        public string folderName;
         public readonly Dictionary<string, string> keyedReplacements = new Dictionary<string, string>();
         public bool HaveTextForKey(string key) => key != null && keyedReplacements.ContainsKey(key);
     }
@@ -52,7 +51,7 @@ namespace Verse
         // The game's own keys that the mod reads.
         private static LoadedLanguage NewEnglish()
         {
-            var english = new LoadedLanguage { folderName = "English" };
+            var english = new LoadedLanguage();
             foreach (var (key, text) in new[]
             {
                 ("OK", "OK"), ("CloseButton", "Close"), ("Confirm", "Confirm"), ("GoBack", "Go back"), ("Unchangeable", "Unchangeable"),
@@ -62,7 +61,7 @@ namespace Verse
                 ("FoodRestrictionLavish", "Lavish"), ("FoodRestrictionFine", "Fine"), ("FoodRestrictionSimple", "Simple"),
                 ("FoodRestrictionPaste", "Paste"), ("ReadingPolicyAll", "All"), ("ReadingPolicyTextbooks", "Textbooks"),
                 ("NewPolicy", "New"), ("DuplicatePolicy", "Duplicate"), ("DeletePolicy", "Delete"), ("SelectPolicy", "Select"),
-                ("MakeDefault", "Make default"), ("NoPolicy", "None"),
+                ("MakeDefault", "Make default"),
                 ("MedicalCareCategory_NoCare", "No care"), ("MedicalCareCategory_NoMeds", "No medicine"),
                 ("MedicalCareCategory_HerbalOrWorse", "Herbal or worse"), ("MedicalCareCategory_NormalOrWorse", "Normal or worse"),
                 ("MedicalCareCategory_Best", "Best"),

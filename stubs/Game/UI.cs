@@ -318,8 +318,6 @@ namespace Verse
         }
 
         public bool IsOpen(Window window) => windows.Contains(window);
-        public bool IsOpen<T>() => windows.OfType<T>().Any();
-        public T WindowOfType<T>() where T : class => windows.OfType<T>().FirstOrDefault();
 
         /// <summary>Host: closes every window.</summary>
         public void Clear()
@@ -384,8 +382,6 @@ namespace Verse
         public float verticalSpacing = 2f;
         private Rect listingRect;
         private float curY;
-
-        public float CurHeight => curY;
 
         public void Begin(Rect rect)
         {
