@@ -209,7 +209,7 @@ namespace Verse
     }
 
     [Flags]
-    public enum DevelopmentalStage { None = 0, Newborn = 1, Baby = 2, Child = 4, Adult = 8 }
+    public enum DevelopmentalStage { Newborn = 1, Baby = 2, Adult = 8 }
 }
 
 namespace RimWorld
@@ -247,7 +247,6 @@ namespace RimWorld
     {
         public static TimeAssignmentDef Anything;
         public static TimeAssignmentDef Work;
-        public static TimeAssignmentDef Joy;
         public static TimeAssignmentDef Sleep;
         [MayRequire("Ludeon.RimWorld.Royalty")]
         public static TimeAssignmentDef Meditate;

@@ -37,7 +37,6 @@ namespace Verse
         public static FactionManager FactionManager => Current.Game?.factionManager;
         public static World World => Current.Game?.World;
         public static WorldPawns WorldPawns => Current.Game?.World.worldPawns;
-        public static List<Map> Maps => Current.Game?.Maps;
     }
 
     public class TickManager : IExposable
@@ -235,9 +234,8 @@ namespace RimWorld
 
     public class KidnappedPawnsTracker
     {
-        private readonly Faction faction;
         public List<Pawn> kidnappedPawns = new List<Pawn>();
-        public KidnappedPawnsTracker(Faction faction) { this.faction = faction; }
+        public KidnappedPawnsTracker(Faction faction) { }
 
         /// <summary>The kidnapper carries the pawn off its map into the world.</summary>
         public void Kidnap(Pawn pawn, Pawn kidnapper)

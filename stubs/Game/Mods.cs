@@ -14,13 +14,11 @@ namespace Verse
     public class ModMetaData
     {
         public string PackageId;
-        public string Name;
     }
 
     public class ModContentPack
     {
         public string PackageId;
-        public string Name;
     }
 
     public static class ModLister
@@ -28,10 +26,10 @@ namespace Verse
         /// <summary>Host: the active mods' package ids (DLC included).</summary>
         public static readonly List<ModMetaData> ActiveMods = new List<ModMetaData>();
 
-        public static void SetActive(string packageId, bool active, string name = null)
+        public static void SetActive(string packageId, bool active)
         {
             ActiveMods.RemoveAll(m => string.Equals(m.PackageId, packageId, StringComparison.OrdinalIgnoreCase));
-            if (active) ActiveMods.Add(new ModMetaData { PackageId = packageId, Name = name ?? packageId });
+            if (active) ActiveMods.Add(new ModMetaData { PackageId = packageId });
         }
 
         public static ModMetaData GetActiveModWithIdentifier(string identifier, bool ignorePostfix = false)
@@ -111,9 +109,8 @@ namespace Verse
             var pack = new ModContentPack
             {
                 PackageId = about.Element("packageId")?.Value,
-                Name = about.Element("name")?.Value,
             };
-            ModLister.SetActive(pack.PackageId, true, pack.Name);
+            ModLister.SetActive(pack.PackageId, true);
             DirectXmlLoader.LoadDefs(Path.Combine(rootDir, "Defs"));
             DirectXmlLoader.ApplyPatches(Path.Combine(rootDir, "Patches"));
             LanguageDatabase.LoadKeyed(Path.Combine(rootDir, "Languages", "English", "Keyed"));

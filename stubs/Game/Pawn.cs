@@ -269,7 +269,7 @@ namespace RimWorld
 
     public enum GuestStatus : byte { Guest, Prisoner, Slave }
 
-    public enum TradeAction { None, PlayerBuys, PlayerSells }
+    public enum TradeAction { PlayerBuys, PlayerSells }
 
     public enum MedicalCareCategory : byte { NoCare, NoMeds, HerbalOrWorse, NormalOrWorse, Best }
 

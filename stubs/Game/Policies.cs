@@ -47,7 +47,6 @@ namespace RimWorld
     {
         public ThingFilter filter = new ThingFilter();
         public ApparelPolicy() { }
-        public ApparelPolicy(int id, string label) : base(id, label) { }
         protected override string LoadKey => "ApparelPolicy";
         public override void CopyFrom(Policy other) => filter.CopyAllowancesFrom(((ApparelPolicy)other).filter);
         public override void ExposeData() { base.ExposeData(); Scribe_Deep.Look(ref filter, "filter"); }
@@ -57,7 +56,6 @@ namespace RimWorld
     {
         public ThingFilter filter = new ThingFilter();
         public FoodPolicy() { }
-        public FoodPolicy(int id, string label) : base(id, label) { }
         protected override string LoadKey => "FoodPolicy";
         public override void CopyFrom(Policy other) => filter.CopyAllowancesFrom(((FoodPolicy)other).filter);
         public override void ExposeData() { base.ExposeData(); Scribe_Deep.Look(ref filter, "filter"); }
@@ -67,7 +65,6 @@ namespace RimWorld
     {
         public DrugPolicyDef sourceDef;
         public DrugPolicy() { }
-        public DrugPolicy(int id, string label) : base(id, label) { }
         protected override string LoadKey => "DrugPolicy";
         public override void CopyFrom(Policy other) => sourceDef = ((DrugPolicy)other).sourceDef;
         public override void ExposeData() { base.ExposeData(); Scribe_Defs.Look(ref sourceDef, "sourceDef"); }
@@ -76,7 +73,6 @@ namespace RimWorld
     public class ReadingPolicy : Policy
     {
         public ReadingPolicy() { }
-        public ReadingPolicy(int id, string label) : base(id, label) { }
         protected override string LoadKey => "ReadingPolicy";
         public override void CopyFrom(Policy other) { }
     }
@@ -174,6 +170,5 @@ namespace RimWorld
         public static AcceptanceReport WasAccepted => new AcceptanceReport { Accepted = true };
         public static implicit operator AcceptanceReport(string reason) => new AcceptanceReport { Accepted = false, Reason = reason };
         public static implicit operator AcceptanceReport(TaggedString reason) => reason.RawText;
-        public static implicit operator AcceptanceReport(bool accepted) => new AcceptanceReport { Accepted = accepted };
     }
 }

@@ -238,7 +238,6 @@ namespace RimWorld
                 .Concat(PawnsFinder.AllMapsCaravansAndTravellingTransporters_Alive_PrisonersOfColony).Distinct());
         }
 
-        public PawnTable Table => table;
         public override Vector2 InitialSize => new Vector2(1900f, 700f);
         public override void DoWindowContents(Rect inRect) => table.PawnTableOnGUI(new Vector2(0f, 0f));
     }

@@ -27,9 +27,7 @@ namespace Verse
         public string label;
         public NamedArgument(object arg, string label) { this.arg = arg; this.label = label; }
         public static implicit operator NamedArgument(int value) => new NamedArgument(value, null);
-        public static implicit operator NamedArgument(float value) => new NamedArgument(value, null);
         public static implicit operator NamedArgument(string value) => new NamedArgument(value, null);
-        public static implicit operator NamedArgument(TaggedString value) => new NamedArgument(value.RawText, null);
     }
 
     public static class NamedArgumentUtility
@@ -175,8 +173,7 @@ namespace Verse
 
     public class LookTargets
     {
-        public readonly List<Thing> targets;
-        public LookTargets(IEnumerable<Thing> things) { targets = things?.ToList() ?? new List<Thing>(); }
+        public LookTargets(IEnumerable<Thing> things) { }
     }
 
     /// <summary>The game's messages on screen, recorded.</summary>
@@ -186,15 +183,13 @@ namespace Verse
         {
             public string text;
             public MessageTypeDef type;
-            public LookTargets lookTargets;
-            public bool historical;
             public override string ToString() => text;
         }
 
         public static readonly List<Shown> Recorded = new List<Shown>();
 
         public static void Message(string text, LookTargets lookTargets, MessageTypeDef def, bool historical = true) =>
-            Recorded.Add(new Shown { text = text, type = def, lookTargets = lookTargets, historical = historical });
+            Recorded.Add(new Shown { text = text, type = def });
 
         public static void Message(string text, MessageTypeDef def, bool historical = true) => Message(text, null, def, historical);
     }

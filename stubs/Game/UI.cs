@@ -198,10 +198,9 @@ namespace Verse
     {
         public string Label;
         public Action action;
-        public Texture2D itemIcon;
 
         public FloatMenuOption(string label, Action action) { Label = label; this.action = action; }
-        public FloatMenuOption(string label, Action action, Texture2D itemIcon, Color iconColor) : this(label, action) { this.itemIcon = itemIcon; }
+        public FloatMenuOption(string label, Action action, Texture2D itemIcon, Color iconColor) : this(label, action) { }
         public bool Disabled => action == null;
     }
 

@@ -22,7 +22,6 @@ namespace Verse
             public string text;
             public bool enabled = true;
             public bool? on;
-            public Window window;
             public Func<string> tip;
             public bool Visible => clip.Contains(rect.center);
             public override string ToString() =>
@@ -62,7 +61,7 @@ namespace Verse
 
         public static Element Record(string kind, Rect local, string text)
         {
-            var element = new Element { kind = kind, rect = ToScreen(local), clip = Top.clip, text = text, window = current };
+            var element = new Element { kind = kind, rect = ToScreen(local), clip = Top.clip, text = text };
             drawing.Add(element);
             return element;
         }
@@ -85,7 +84,7 @@ namespace Verse
         /// <summary>Draws one frame of every open window with the given event.</summary>
         public static List<Element> Frame(EventType type = EventType.Repaint, float delta = 0f)
         {
-            Event.current = new Event { type = type, button = 0, mousePosition = MousePosition, delta = new Vector2(0f, delta) };
+            Event.current = new Event { type = type, button = 0, delta = new Vector2(0f, delta) };
             var windows = Verse.Find.WindowStack.Windows.ToList();
             // The top window under the mouse takes the input, unless a window above absorbs the input around it.
             input = null;
@@ -106,7 +105,7 @@ namespace Verse
                 try { window.WindowOnGUI(); }
                 finally { current = null; groups.Clear(); }
             }
-            Event.current = new Event { type = EventType.Repaint, mousePosition = MousePosition };
+            Event.current = new Event { type = EventType.Repaint };
             LastFrame = drawing;
             return LastFrame;
         }

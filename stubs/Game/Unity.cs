@@ -8,7 +8,6 @@ namespace UnityEngine
     {
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
-        public override string ToString() => "(" + x + ", " + y + ")";
     }
 
     public struct Rect
@@ -28,13 +27,9 @@ namespace UnityEngine
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new Color(1f, 1f, 1f);
         public static Color gray => new Color(0.5f, 0.5f, 0.5f);
-        public static bool operator ==(Color x, Color y) => x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a;
-        public static bool operator !=(Color x, Color y) => !(x == y);
-        public override bool Equals(object o) => o is Color c && c == this;
-        public override int GetHashCode() => (r, g, b, a).GetHashCode();
     }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperLeft, UpperCenter, MiddleLeft, MiddleCenter }
 
     public static class Mathf
     {
@@ -56,7 +51,7 @@ namespace UnityEngine
     /// <summary>Textures are blank: nothing is rendered.</summary>
     public class Texture2D : Object { }
 
-    public enum EventType { MouseDown, MouseUp, MouseMove, MouseDrag, KeyDown, KeyUp, ScrollWheel, Repaint, Layout, Used }
+    public enum EventType { MouseDown, MouseUp, MouseDrag, ScrollWheel, Repaint, Used }
 
     /// <summary>The event of the current frame, as the host sets it.</summary>
     public class Event
@@ -64,7 +59,6 @@ namespace UnityEngine
         public static Event current = new Event { type = EventType.Repaint };
         public EventType type;
         public int button;
-        public Vector2 mousePosition;
         public Vector2 delta;
         public void Use() => type = EventType.Used;
     }
