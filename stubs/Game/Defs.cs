@@ -165,14 +165,16 @@ namespace Verse
             {
                 foreach (var operation in XDocument.Load(file).Root.Elements("Operation"))
                 {
-                    if ((string)operation.Attribute("Class") != "PatchOperationInsert") throw new NotSupportedException("Patch operation " + (string)operation.Attribute("Class"));
+                    string kind = (string)operation.Attribute("Class");
+                    if (kind != "PatchOperationInsert") throw new NotSupportedException("Patch operation " + kind);
                     string xpath = operation.Element("xpath").Value;
                     var targets = view.XPathSelectElements(xpath).ToList();
                     if (targets.Count == 0) Log.Error("Patch operation PatchOperationInsert(" + xpath + ") failed in " + file);
+                    var value = operation.Element("value").Elements().ToList();
+                    bool append = (string)operation.Element("order") == "Append";
                     foreach (var target in targets)
                     {
-                        var value = operation.Element("value").Elements();
-                        if ((string)operation.Element("order") == "Append") target.AddAfterSelf(value); else target.AddBeforeSelf(value);
+                        if (append) target.AddAfterSelf(value); else target.AddBeforeSelf(value);
                     }
                 }
             }

@@ -202,7 +202,7 @@ namespace RimWorld
         public bool isPlayer;
         public KidnappedPawnsTracker kidnapped;
 
-        public Faction() { kidnapped = new KidnappedPawnsTracker(this); }
+        public Faction() { kidnapped = new KidnappedPawnsTracker(); }
 
         public static Faction OfPlayer => OfPlayerSilentFail ?? throw new InvalidOperationException("No player faction.");
         public static Faction OfPlayerSilentFail => Find.FactionManager?.OfPlayer;
@@ -235,7 +235,6 @@ namespace RimWorld
     public class KidnappedPawnsTracker
     {
         public List<Pawn> kidnappedPawns = new List<Pawn>();
-        public KidnappedPawnsTracker(Faction faction) { }
 
         /// <summary>The kidnapper carries the pawn off its map into the world.</summary>
         public void Kidnap(Pawn pawn, Pawn kidnapper)
